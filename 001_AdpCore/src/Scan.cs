@@ -1,0 +1,12 @@
+namespace AdpCore;
+
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.Json.Serialization;
+
+public enum Severity { High, Medium, Info }
+
+/// <summary>
+/// Numeric order matters: reports treat Level &gt;= Write as write access.
+/// </summary>
+public enum AccessLevel { None = 0, Read = 1, Write = 2, Modify = 3, Full = 4 }
