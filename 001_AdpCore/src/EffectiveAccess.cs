@@ -203,8 +203,8 @@ public static class EffectiveAccess
                 Name: acc.Info.Name,
                 Kind: acc.Info.Kind,
                 Level: level,
-                Denied: acc.Deny != 0,
-                Inherited: acc.AnyInherited,
+                HasDeny: acc.Deny != 0,
+                AnyInherited: acc.AnyInherited,
                 Via: string.Join(", ", acc.Via.OrderBy(v => v))));
         }
 

@@ -10,7 +10,7 @@ public enum PrincipalKind { User, Group, WellKnown, Unknown }
 public interface IPrincipalDirectory
 {
     /// <summary>The principal for a SID.</summary>
-    PrincipalInfo Lookup(string sid);
+    PrincipalInfo? Lookup(string sid);
 
     /// <summary>Direct member SIDs of a group.</summary>
     IReadOnlyList<string> DirectMemberSids(string groupSid);

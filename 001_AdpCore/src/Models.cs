@@ -6,7 +6,7 @@ namespace AdpCore;
 /// <summary>An access rule on a folder object: allow/deny, to a resolved principal.</summary>
 public sealed record FolderAce(
     string Sid,                              // resolved SID string
-    string PrincipalName,                    // friendliest label we could resolve
+    string? PrincipalName,                   // friendliest label we could resolve
     PrincipalKind Kind,
     bool IsDeny,
     [property: JsonConverter(typeof(JsonStringEnumConverter))]

@@ -4,8 +4,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json.Serialization;
 
-public enum Severity { High, Medium, Info }
-
 /// <summary>
 /// Numeric order matters: reports treat Level &gt;= Write as write access.
 /// </summary>
