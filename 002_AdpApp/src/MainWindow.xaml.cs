@@ -223,10 +223,13 @@ public partial class MainWindow : Window
         // it; a folder whose parent was not scanned becomes a root.
         foreach (var f in _scan.Folders.OrderBy(f => f.Path, StringComparer.OrdinalIgnoreCase))
         {
-            var node = new FolderNode { FullPath = f.Path };
-            // Trimming the separator makes "C:\Data\" give "Data"; for "C:\" the name is empty, so
-            // the full path is shown.
-            node.Name = Path.GetFileName(f.Path.TrimEnd(Path.DirectorySeparatorChar)) is { Length: > 0 } n ? n : f.Path;
+            var node = new FolderNode
+            {
+                FullPath = f.Path,
+                // Trimming the separator makes "C:\Data\" give "Data"; for "C:\" the name is empty, so
+                // the full path is shown.
+                Name = Path.GetFileName(f.Path.TrimEnd(Path.DirectorySeparatorChar)) is { Length: > 0 } n ? n : f.Path,
+            };
             nodes[f.Path] = node;
             var parent = Path.GetDirectoryName(f.Path);
             if (parent is not null && nodes.TryGetValue(parent, out var p)) p.Children.Add(node);
