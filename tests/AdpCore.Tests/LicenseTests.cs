@@ -8,6 +8,8 @@ namespace AdpCore.Tests;
 
 public class LicenseTests
 {
+    private const string Payload = """{"email":"a@example.com","product":"ad-permissions-reporter","issued_unix":5}""";
+
     private static string B64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>A key pair of the test's own: nothing here is signed for the product's public key.</summary>
@@ -27,7 +29,7 @@ public class LicenseTests
     [Fact]
     public void VerifyToken_accepts_a_signed_key_only_for_its_product()
     {
-        var (token, pub) = SignWithTestKey("""{"email":"a@example.com","product":"ad-permissions-reporter","issued_unix":5}""");
+        var (token, pub) = SignWithTestKey(Payload);
         Assert.Equal(new LicenseInfo("a@example.com", License.Product, 5), License.VerifyToken(token, pub, License.Product));
 
         var ex = Assert.Throws<InvalidDataException>(() => License.VerifyToken(token, pub, "other-product"));
@@ -37,7 +39,7 @@ public class LicenseTests
     [Fact]
     public void VerifyToken_refuses_malformed_short_and_forged_keys()
     {
-        var (token, pub) = SignWithTestKey("""{"email":"a@example.com","product":"ad-permissions-reporter","issued_unix":5}""");
+        var (token, pub) = SignWithTestKey(Payload);
         var parts = token.Split('.');
         var forged = $"SYNX1.{B64Url(Encoding.UTF8.GetBytes("""{"email":"b@example.com","product":"ad-permissions-reporter","issued_unix":5}"""))}.{parts[2]}";
 
@@ -54,7 +56,7 @@ public class LicenseTests
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         Assert.StartsWith(home, License.DataDir);
 
-        var (token, _) = SignWithTestKey("""{"email":"a@example.com","product":"ad-permissions-reporter","issued_unix":5}""");
+        var (token, _) = SignWithTestKey(Payload);
         Assert.Throws<InvalidDataException>(() => License.Install(token));
 
         Assert.False(Directory.Exists(License.DataDir));
