@@ -41,7 +41,7 @@ public class LicenseTests
     {
         var (token, pub) = SignWithTestKey(Payload);
         var parts = token.Split('.');
-        var forged = $"SYNX1.{B64Url(Encoding.UTF8.GetBytes("""{"email":"b@example.com","product":"ad-permissions-reporter","issued_unix":5}"""))}.{parts[2]}";
+        var forged = $"SYNX1.{B64Url(Encoding.UTF8.GetBytes(Payload.Replace("a@", "b@")))}.{parts[2]}";
 
         string Refusal(string t) => Assert.Throws<InvalidDataException>(() => License.VerifyToken(t, pub, License.Product)).Message;
         Assert.Equal("that doesn't look like a license key for this product", Refusal("SYNX2." + parts[1] + "." + parts[2]));
