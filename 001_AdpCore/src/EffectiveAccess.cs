@@ -53,7 +53,7 @@ public sealed class AccountDirectory : IPrincipalDirectory, IDisposable
         PrincipalInfo? info = null;
         try
         {
-            var p = System.DirectoryServices.AccountManagement.Principal.FindByIdentity(
+            using var p = System.DirectoryServices.AccountManagement.Principal.FindByIdentity(
                 _ctx, System.DirectoryServices.AccountManagement.IdentityType.Sid, sid);
             switch (p)
             {
@@ -94,7 +94,7 @@ public sealed class AccountDirectory : IPrincipalDirectory, IDisposable
         var sids = new List<string>();
         try
         {
-            var group = System.DirectoryServices.AccountManagement.Principal.FindByIdentity(
+            using var group = System.DirectoryServices.AccountManagement.Principal.FindByIdentity(
                 _ctx, System.DirectoryServices.AccountManagement.IdentityType.Sid, groupSid)
                 as System.DirectoryServices.AccountManagement.GroupPrincipal;
             if (group is not null)
@@ -193,7 +193,9 @@ public static class EffectiveAccess
         {
             // Example: Allow Modify with Deny Delete leaves Modify one bit short, so Simplify
             // falls back to Write.
-            var effective = acc.Allow & ~acc.Deny;     // deny first, the way NTFS evaluates it
+            // Explicit entries before inherited ones, deny before allow within each, the way NTFS
+            // orders them: an explicit allow outlives an inherited deny.
+            var effective = (acc.Allow & ~acc.Deny) | (acc.ExplicitAllow & ~acc.ExplicitDeny);
             var level = Rights.Simplify(effective);
             // Deny-only accounts are kept, so a denial stays visible even when it leaves no
             // access.
@@ -216,6 +218,8 @@ public static class EffectiveAccess
     {
         if (ace.IsDeny) acc.Deny |= ace.Rights;
         else acc.Allow |= ace.Rights;
+        if (!ace.Inherited && ace.IsDeny) acc.ExplicitDeny |= ace.Rights;
+        else if (!ace.Inherited) acc.ExplicitAllow |= ace.Rights;
         acc.AnyInherited |= ace.Inherited;
         acc.Via.Add(via);
     }
@@ -223,6 +227,8 @@ public static class EffectiveAccess
     {
         public FileSystemRights Allow;
         public FileSystemRights Deny;
+        public FileSystemRights ExplicitAllow;
+        public FileSystemRights ExplicitDeny;
         public bool AnyInherited;
         public PrincipalInfo Info = info;
         public HashSet<string> Via = new();

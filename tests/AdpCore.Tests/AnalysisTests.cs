@@ -48,7 +48,7 @@ public class AnalysisTests
     public void Compute_spreads_group_grants_to_members_and_takes_denies_off()
     {
         var dir = new MemoryDirectory()
-            .User("U1", "ann").User("U2", "bob").User("U3", "cat")
+            .User("U1", "ann").User("U2", "bob").User("U3", "cat").User("U4", "dan")
             .Group("G1", "staff", "U1");
         var folder = new FolderRecord
         {
@@ -59,16 +59,20 @@ public class AnalysisTests
                 Ace("U2", "bob", PrincipalKind.User, FileSystemRights.Modify),
                 Ace("U2", "bob", PrincipalKind.User, FileSystemRights.Delete, deny: true),
                 Ace("U3", "cat", PrincipalKind.User, FileSystemRights.FullControl, deny: true),
+                // An explicit allow comes before an inherited deny, so the deny takes nothing off.
+                Ace("U4", "dan", PrincipalKind.User, FileSystemRights.Modify),
+                Ace("U4", "dan", PrincipalKind.User, FileSystemRights.Modify, deny: true, inherited: true),
             ],
         };
 
         var rows = EffectiveAccess.Compute(folder, dir, new MembershipResolver(dir)).ToDictionary(e => e.Name);
 
-        Assert.Equal(["ann", "bob", "cat", "staff"], rows.Keys.Order());
+        Assert.Equal(["ann", "bob", "cat", "dan", "staff"], rows.Keys.Order());
         Assert.Equal(("staff", AccessLevel.Read, true), (rows["ann"].Via, rows["ann"].Level, rows["ann"].AnyInherited));
         Assert.Equal("direct", rows["staff"].Via);
         Assert.Equal((AccessLevel.Write, true), (rows["bob"].Level, rows["bob"].HasDeny));
         Assert.Equal((AccessLevel.None, true), (rows["cat"].Level, rows["cat"].HasDeny));
+        Assert.Equal((AccessLevel.Modify, true), (rows["dan"].Level, rows["dan"].HasDeny));
     }
 
     [Fact]
