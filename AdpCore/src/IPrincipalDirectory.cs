@@ -1,7 +1,5 @@
 namespace AdpCore;
 
-using System.Security.Principal;
-
 public enum PrincipalKind { User, Group, WellKnown, Unknown }
 
 /// <summary>

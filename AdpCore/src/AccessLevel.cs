@@ -1,9 +1,5 @@
 namespace AdpCore;
 
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Text.Json.Serialization;
-
 /// <summary>
 /// Numeric order matters: reports treat Level &gt;= Write as write access.
 /// </summary>
