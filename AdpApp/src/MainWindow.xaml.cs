@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 
         // Arguments arrive as folder paths.
         var args = Environment.GetCommandLineArgs().Skip(1).Where(a => !a.StartsWith('-')
-                                                                       && System.IO.Directory.Exists(a)).ToList();
+                                                                       && Directory.Exists(a)).ToList();
         if (args.Count > 0)
         {
             foreach (var a in args) _paths.Add(a);
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         FolderTree.ItemsSource = roots;
 
         // Build the template so the name shows.
-        FolderTree.ItemTemplate = (HierarchicalDataTemplate)CreateTreeTemplate();
+        FolderTree.ItemTemplate = CreateTreeTemplate();
 
         // Start on the folder with the most concerning findings.
         var target = _scan.Findings.FirstOrDefault(f => f.Severity == Severity.High)?.Path
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         Walk(FolderTree);
     }
 
-    private object CreateTreeTemplate()
+    private HierarchicalDataTemplate CreateTreeTemplate()
     {
         var hdt = new HierarchicalDataTemplate(typeof(FolderNode)) { ItemsSource = new Binding("Children") };
         var text = new FrameworkElementFactory(typeof(TextBlock));
