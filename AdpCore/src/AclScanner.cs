@@ -15,8 +15,7 @@ public static class AclScanner
         var records = new List<FolderRecord>();
         foreach (var root in roots)
         {
-            var info = new DirectoryInfo(root);
-            Walk(info, 0, maxDepth, directory, records, onProgress);
+            Walk(new DirectoryInfo(root), 0, maxDepth, directory, records, onProgress);
         }
         return records;
     }

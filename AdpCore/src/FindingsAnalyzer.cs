@@ -77,7 +77,7 @@ public static class FindingsAnalyzer
                 if (ace.Kind == PrincipalKind.User && !ace.IsDeny)
                     findings.Add(new Finding(Severity.Info, "direct-user-ace", folder.Path,
                         ace.PrincipalName ?? ace.Sid,
-                        $"permission granted directly to a user — prefer group-based access for auditability"));
+                        "permission granted directly to a user — prefer group-based access for auditability"));
 
                 // Deny entries grant nothing, so they can't give a disabled account access.
                 if (ace.IsDeny)

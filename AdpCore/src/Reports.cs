@@ -113,7 +113,7 @@ public static class Reports
     {
         Counts c = scan.Counts;
         // High outranks Medium; a scan whose findings are all Info still gets the green verdict.
-        var verdict = c.FindingsHigh > 0 ? ("Action needed — risky grants found", "#B3401F")
+        (string Text, string Color) verdict = c.FindingsHigh > 0 ? ("Action needed — risky grants found", "#B3401F")
             : c.FindingsMedium > 0 ? ("Review recommended", "#9A6B34")
             : ("No risky permissions found", "#2E7D4F");
 
@@ -152,7 +152,7 @@ public static class Reports
   h2{{font-family:Georgia,serif;font-weight:600;font-size:22px;margin:34px 0 12px;}}
   .brand{{display:flex;align-items:center;gap:10px;margin-bottom:26px;}}
   .tile{{width:34px;height:34px;border-radius:10px;background:#C4602F;color:#fff;display:flex;align-items:center;justify-content:center;font-family:Georgia,serif;font-size:20px;}}
-  .verdict{{font-weight:700;font-size:18px;color:{verdict.Item2};margin:6px 0 20px;}}
+  .verdict{{font-weight:700;font-size:18px;color:{verdict.Color};margin:6px 0 20px;}}
   .meta{{color:#6F675C;font-size:14px;margin-bottom:24px;}}
   .cards{{display:grid;grid-template-columns:repeat(auto-fit,minmax(130px,1fr));gap:12px;}}
   .card{{background:#FFFDF9;border:1.5px solid #ECE3D3;border-radius:14px;padding:14px 16px;}}
@@ -170,7 +170,7 @@ public static class Reports
 </style></head><body><div class=""wrap"">
   <div class=""brand""><span class=""tile"">S</span><strong>Lannelor&nbsp;AD&nbsp;Permissions&nbsp;Reporter</strong></div>
   <h1>Who can access what</h1>
-  <p class=""verdict"">{verdict.Item1}</p>
+  <p class=""verdict"">{verdict.Text}</p>
   {trialNote}
   <p class=""meta"">Scanned {DateTimeOffset.FromUnixTimeSeconds(scan.ScannedAtUnix):yyyy-MM-dd HH:mm} UTC · context: {scan.Context} · roots: {Esc(string.Join(" · ", scan.Roots))}</p>
   <div class=""cards"">
